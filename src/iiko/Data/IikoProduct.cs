@@ -1,0 +1,17 @@
+using System;
+
+namespace LormeDor.Payment.SailPlay.iiko.Data
+{
+    /// <summary>
+    /// Holds one line's amount and resulting sum; no checks are made here.
+    /// </summary>
+    public class IikoProduct
+    {
+        public Guid Id { get; set; }
+        public Guid ProductId { get; set; }
+        public string Name { get; set; }
+
+        public decimal Amount { get; set; }
+        public decimal ResultSum { get; set; }
+    }
+}
