@@ -1,20 +1,18 @@
-using System;
+﻿using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Security;
+using System.Reactive.Disposables;
 using System.Reactive.Subjects;
 using System.Resources;
 using System.Security.Cryptography.X509Certificates;
 using System.Web.Script.Serialization;
 using LormeDor.Payment.SailPlay.Properties;
-using LormeDor.Payment.SailPlay.Processor;
-using Resto.Front.Api.V4;
-using Resto.Front.Api.V4.Data.Brd;
-using Resto.Front.Api.V4.Data.Orders;
-using Resto.Front.Api.V4.Data.Orders.Extensions;
-using Resto.Front.Api.V4.Data.Common;
-using Resto.Front.Api.V4.Extensions;
+using LormeDor.Payment.SailPlay.iiko;
+using Resto.Front.Api.V6;
+using Resto.Front.Api.V6.Data.Brd;
+using Resto.Front.Api.V6.Data.Orders;
 
 namespace LormeDor.Payment.SailPlay.Observer
 {
@@ -25,6 +23,7 @@ namespace LormeDor.Payment.SailPlay.Observer
 	{
         WebClient _PJClient = new WebClient();
         JavaScriptSerializer _serializer = new JavaScriptSerializer();
+        readonly CompositeDisposable _subscriptions = new CompositeDisposable();
         ResourceManager rm = new ResourceManager("LormeDor.Payment.SailPlay.Resources.Resources", System.Reflection.Assembly.GetExecutingAssembly());
         
 
@@ -32,13 +31,13 @@ namespace LormeDor.Payment.SailPlay.Observer
 		{
             try
             {
-                PluginContext.Notifications.OrderChanged.Subscribe(OnOrderChanged,
-                    (ex) => PluginContext.Log.Error("Error occured in Order Observer:", ex));
+                _subscriptions.Add(PluginContext.Notifications.OrderChanged.Subscribe(OnOrderChanged,
+                    (ex) => PluginContext.Log.Error("Error occured in Order Observer:", ex)));
 
-                PluginContext.Notifications.DeliveryChanged.Subscribe(OnDeliveryChanged,
-                    (ex) => PluginContext.Log.Error("Error occured in Delivery Observer:", ex));
+                _subscriptions.Add(PluginContext.Notifications.DeliveryChanged.Subscribe(OnDeliveryChanged,
+                    (ex) => PluginContext.Log.Error("Error occured in Delivery Observer:", ex)));
 
-                PluginContext.Notifications.SubscribeOnCafeSessionClosing(OnCafeSessionClosing);
+                _subscriptions.Add(PluginContext.Notifications.SubscribeOnCafeSessionClosing(OnCafeSessionClosing));
 
                 PluginContext.Log.Info("Observer created.");
 
@@ -171,7 +170,7 @@ namespace LormeDor.Payment.SailPlay.Observer
             }
         }
 
-        private void OnCafeSessionClosing(IReceiptPrinter receiptPrinter, Resto.Front.Api.V4.UI.IProgressBar progressBar)
+        private void OnCafeSessionClosing(IReceiptPrinter receiptPrinter, Resto.Front.Api.V6.UI.IViewManager viewManager)
         {
             try
             {
@@ -236,6 +235,7 @@ namespace LormeDor.Payment.SailPlay.Observer
 
         public void Dispose()
 		{
+            _subscriptions.Dispose();
 			PluginContext.Log.Info($"{GetType()} disposed");
 		}
 	}

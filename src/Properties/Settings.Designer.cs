@@ -132,5 +132,53 @@ namespace LormeDor.Payment.SailPlay.Properties {
                 this["Sentry_AdditionalInformation"] = value;
             }
         }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("True")]
+        public bool SMS_Option {
+            get {
+                return ((bool)(this["SMS_Option"]));
+            }
+            set {
+                this["SMS_Option"] = value;
+            }
+        }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("True")]
+        public bool Gifts_Option {
+            get {
+                return ((bool)(this["Gifts_Option"]));
+            }
+            set {
+                this["Gifts_Option"] = value;
+            }
+        }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://sailplay.ru/api/v2/")]
+        public string SailPlay_Address {
+            get {
+                return ((string)(this["SailPlay_Address"]));
+            }
+            set {
+                this["SailPlay_Address"] = value;
+            }
+        }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://clients3.google.com/generate_204")]
+        public string OnlineCheck_Address {
+            get {
+                return ((string)(this["OnlineCheck_Address"]));
+            }
+            set {
+                this["OnlineCheck_Address"] = value;
+            }
+        }
     }
 }

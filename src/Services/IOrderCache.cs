@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using JetBrains.Annotations;
 using Newtonsoft.Json;
-using Resto.Front.Api.V4.Serialization;
 
 namespace LormeDor.Payment.SailPlay.Services
 {
@@ -10,7 +9,7 @@ namespace LormeDor.Payment.SailPlay.Services
     /// Сервис кэширования заказа.
     /// </summary>
     public interface IOrderCache<T>: IDisposable, IEnumerable<KeyValuePair<Guid, T>>
-        where T: class, new() {
+    {
         /// <summary>
         /// Признак наличия заказа в базе.
         /// </summary>

@@ -9,12 +9,10 @@ using LormeDor.Payment.SailPlay.API.Data;
 using LormeDor.Payment.SailPlay.iiko.Data;
 using LormeDor.Payment.SailPlay.iiko.UI;
 using LormeDor.Payment.SailPlay.SailPlay.API;
-using Resto.Front.Api.V6.Data.Common;
 using Resto.Front.Api.V6.Data.Orders;
 using Resto.Front.Api.V6.Data.Organization;
 using Resto.Front.Api.V6.Data.Security;
 using Resto.Front.Api.V6.Exceptions;
-using Resto.Front.Api.V6.Extensions;
 using Resto.Front.Api.V6.UI;
 using Resto.Front.Api.V6.Data.Assortment;
 using System.Threading.Tasks;
@@ -25,7 +23,6 @@ using LormeDor.Payment.SailPlay.Services;
 using Resto.Front.Api.V6.Editors;
 using System.Reactive.Disposables;
 using Resto.Framework.Common;
-using Resto.Front.Api.V6.Common;
 using LormeDor.Payment.SailPlay.Properties;
 
 namespace LormeDor.Payment.SailPlay.iiko

@@ -6,7 +6,7 @@ namespace LormeDor.Payment.SailPlay.API.Data
         /// All balances default to zero when their fields are absent.
         /// </summary>
         public decimal spent_extra { get; set; }
-        public decimal confirmed { get; set; }
+        public decimal Confirmed { get; set; }
         public decimal total { get; set; }
         public decimal spent { get; set; }
         public decimal unconfirmed { get; set; }

@@ -1,6 +1,7 @@
 using System;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Newtonsoft.Json.Serialization;
 using System.Reactive.Linq;
 
 namespace LormeDor.Payment.SailPlay.API.Data
@@ -14,6 +15,7 @@ namespace LormeDor.Payment.SailPlay.API.Data
         public string Status { get; set; }
         public ApiGift[] Gifts { get; set; }
     }
+    [JsonObject(NamingStrategyType = typeof(SnakeCaseNamingStrategy))]
     public class ApiGift
     {
         public string Sku { get; set; }
@@ -37,6 +39,7 @@ namespace LormeDor.Payment.SailPlay.API.Data
         public string Status { get; set; }
         public ApiCategory[] Categories { get; set; }
     }
+    [JsonObject(NamingStrategyType = typeof(SnakeCaseNamingStrategy))]
     public class ApiCategory
     {
         public string Sku { get; set; }
@@ -50,6 +53,7 @@ namespace LormeDor.Payment.SailPlay.API.Data
     /// One page of the product catalogue; ProductsCount counts this page only, TotalProductsCount
     /// counts all pages.
     /// </summary>
+    [JsonObject(NamingStrategyType = typeof(SnakeCaseNamingStrategy))]
     public class ApiProductList
     {
         public string Status { get; set; }
@@ -73,6 +77,7 @@ namespace LormeDor.Payment.SailPlay.API.Data
         public decimal Quantitiy { get; set; }
         public decimal FullSum { get; set; }
     }
+    [JsonObject(NamingStrategyType = typeof(SnakeCaseNamingStrategy))]
     public class ApiProduct
     {
         public string Sku { get; set; }
@@ -88,6 +93,7 @@ namespace LormeDor.Payment.SailPlay.API.Data
         public object PointsRate { get; set; }
         public string CategoryName { get; set; }
     }
+    [JsonObject(NamingStrategyType = typeof(SnakeCaseNamingStrategy))]
     public class ApiUser
     {
         public Category Category { get; set; }
@@ -119,6 +125,7 @@ namespace LormeDor.Payment.SailPlay.API.Data
     {
         public string Status { get; set; }
     }
+    [JsonObject(NamingStrategyType = typeof(SnakeCaseNamingStrategy))]
     public class ApiMarketingActionsApplied
     {
         public string ClientMsg { get; set; }

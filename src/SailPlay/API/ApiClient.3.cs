@@ -10,8 +10,6 @@ using System.Windows;
 using Newtonsoft.Json;
 using Resto.Front.Api.V6;
 using Resto.Front.Api.V6.Exceptions;
-using SharpRaven;
-using SharpRaven.Data;
 using LormeDor.Payment.SailPlay.iiko.Data;
 using System.Globalization;
 using LormeDor.Payment.SailPlay.API.Data;

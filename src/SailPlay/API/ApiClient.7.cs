@@ -38,7 +38,7 @@ namespace LormeDor.Payment.SailPlay.SailPlay.API
             var boundarybytes = System.Text.Encoding.ASCII.GetBytes("\r\n--" + formDataBoundary + "\r\n");
 
 
-            var request = (HttpWebRequest)WebRequest.Create(new Uri("https://sailplay.ru/api/v1/purchases/delete/"));
+            var request = (HttpWebRequest)WebRequest.Create(new Uri(Host, "../v1/purchases/delete/"));
             // Метод запроса.
             request.Method = "POST";
             request.ContentType = "multipart/form-data; boundary=" + formDataBoundary;
@@ -67,6 +67,7 @@ namespace LormeDor.Payment.SailPlay.SailPlay.API
 
 
             var result = new StreamReader(response.GetResponseStream()).ReadToEnd();
+            response.Close();
             PluginContext.Log.Info($"Response: {result}");
             dynamic objResult = JsonConvert.DeserializeObject(result);
             // A non-"ok" status fails the cancel unless status_code is -4001, which is treated as

@@ -50,7 +50,7 @@ namespace LormeDor.Payment.SailPlay.SailPlay.API
 
         static ApiClient()
         {
-            Host = new Uri("https://sailplay.ru/api/v2/");
+            Host = new Uri(Settings.Default.SailPlay_Address);
 
 
             PinCode = Settings.Default.SailPlay_Pin.ToString();
@@ -101,6 +101,7 @@ namespace LormeDor.Payment.SailPlay.SailPlay.API
             request.Timeout = RequestTimeoutMilliseconds;
             HttpWebResponse resp = (HttpWebResponse) request.GetResponse();
             string result = new StreamReader(resp.GetResponseStream()).ReadToEnd();
+            resp.Close();
             return result;
         }
 
@@ -136,6 +137,7 @@ namespace LormeDor.Payment.SailPlay.SailPlay.API
 
             HttpWebResponse resp = (HttpWebResponse) request.GetResponse();
             string result = new StreamReader(resp.GetResponseStream()).ReadToEnd();
+            resp.Close();
             return result;
         }
 
@@ -146,7 +148,7 @@ namespace LormeDor.Payment.SailPlay.SailPlay.API
                 WebClient x = new WebClient();
                 // Any exception from this probe, or from Login below, sends the flow to the
                 // offline branch.
-                x.OpenRead("http://clients3.google.com/generate_204");
+                x.OpenRead(Settings.Default.OnlineCheck_Address).Close();
                 // A login is made only when there is no token yet. Later tokens come from the
                 // timer.
                 if (_token == null)

@@ -13,5 +13,12 @@ namespace LormeDor.Payment.SailPlay.iiko.Data
 
         public decimal Amount { get; set; }
         public decimal ResultSum { get; set; }
+
+        /// <summary>
+        /// Lines are the same when their item ids are, so Except removes gift lines from a cart.
+        /// </summary>
+        public override bool Equals(object obj) => obj is IikoProduct other && other.Id == Id;
+
+        public override int GetHashCode() => Id.GetHashCode();
     }
 }
