@@ -1164,9 +1164,7 @@ namespace LormeDor.Payment.SailPlay.iiko
 
                     PluginContext.Log.Info("Trying to add purchase, bonus: " + BonusToPay);
 
-                    // An existing item of this payment type is resized first. A further item is
-                    // then added with the same amount, so a repeated visit gives the order two
-                    // such items.
+                    // An existing item of this payment type is resized; otherwise one is added.
                     if (order.Payments.Any(p => p.Type == PaymentType))
                     {
                         // Ищем и корректируем  элемент запланированной оплаты текущего заказа
@@ -1179,8 +1177,8 @@ namespace LormeDor.Payment.SailPlay.iiko
                             order,
                             operationService.GetCredentials());
                     }
-
-                    operationService.AddPaymentItem(BonusToPay + priceSum, new ExternalPaymentItemAdditionalData(), PaymentType, order, operationService.GetCredentials());
+                    else
+                        operationService.AddPaymentItem(BonusToPay + priceSum, new ExternalPaymentItemAdditionalData(), PaymentType, order, operationService.GetCredentials());
 
                     OrderBonusCache.AddOrUpdate(order.Id, BonusToPay);
                 }
