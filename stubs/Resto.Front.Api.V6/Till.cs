@@ -268,6 +268,10 @@ namespace Resto.Front.StandIn
         public IReadOnlyList<IPaymentItem> Payments => PaymentList;
     }
 
+    public sealed class DeliveryOrder : Order, IDeliveryOrder
+    {
+    }
+
     public sealed class Delivery : IDelivery
     {
         public Guid Id { get; set; }

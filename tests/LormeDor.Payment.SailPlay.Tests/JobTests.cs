@@ -79,6 +79,20 @@ namespace LormeDor.Payment.SailPlay.Tests
         }
 
         [Fact]
+        public void TheDialogueRefusesDeliveriesAndDeletesARegisteredPurchaseThatIsNotKept()
+        {
+            var delivery = new DeliveryOrder { Id = Guid.NewGuid() };
+            Till.Orders.Add(delivery);
+            Assert.Throws<PaymentActionFailedException>(() => Processor.CollectData(delivery.Id, Guid.Empty, null, null, null, null));
+
+            var order = Till.OpenOrder((Pie, 1));
+            RegisterPurchase(order, NewMember(0));
+            // The question whether to keep the purchase cannot open here, which the dialogue reads as "no".
+            Assert.Throws<PaymentActionCancelledException>(() => Processor.CollectData(order.Id, Guid.Empty, null, null, null, null));
+            Assert.False(Service.Purchases.ContainsKey(order.Id.ToString()));
+        }
+
+        [Fact]
         public void APaymentItemCoversThePointsAndTheGiftsTaken()
         {
             var member = NewMember(200);
@@ -89,6 +103,7 @@ namespace LormeDor.Payment.SailPlay.Tests
             Assert.Equal(140, item.Sum);
             Assert.Contains(order.Items, i => i.Product == Mors);
             Assert.Equal(110, member.Confirmed);
+            Assert.Equal(350, SailPlayPaymentProcessor.CalculateMaxDiscount(order, member.Id.ToString()));
             Assert.True(SailPlayPaymentProcessor.OrderBonusCache.TryGetById(order.Id, out var bonus));
             Assert.Equal(50, bonus);
         }

@@ -1,3 +1,4 @@
+using Resto.Front.Api.V6.Data.Orders;
 using Xunit;
 
 namespace LormeDor.Payment.SailPlay.Tests
@@ -13,6 +14,10 @@ namespace LormeDor.Payment.SailPlay.Tests
             Dispose();
             Assert.Empty(Till.PaymentSystems);
             Assert.Empty(Till.Buttons);
+
+            var order = Till.OpenOrder((Pie, 1));
+            Till.SetStatus(order, OrderStatus.Closed);
+            Assert.False(Service.Purchases.ContainsKey(order.Id.ToString()));
         }
     }
 }
