@@ -193,8 +193,7 @@ namespace LormeDor.Payment.SailPlay.Tests
             });
             Assert.False(Service.Purchases[closed.Id.ToString()].Completed);
 
-            Till.CloseShift();
-            WaitFor(() => Service.Purchases[closed.Id.ToString()].Completed && !Service.Purchases.ContainsKey(deleted.Id.ToString()));
+            WaitFor(() => Service.Purchases[closed.Id.ToString()].Completed && !Service.Purchases.ContainsKey(deleted.Id.ToString()), Till.CloseShift);
         }
 
         [Fact]
@@ -217,9 +216,8 @@ namespace LormeDor.Payment.SailPlay.Tests
             order.Status = OrderStatus.Closed;
 
             RestartPlugin();
-            Till.CloseShift();
 
-            WaitFor(() => Service.Purchases.ContainsKey(order.Id.ToString()) && Service.Purchases[order.Id.ToString()].Completed);
+            WaitFor(() => Service.Purchases.ContainsKey(order.Id.ToString()) && Service.Purchases[order.Id.ToString()].Completed, Till.CloseShift);
             Assert.Equal(phone, Service.Purchases[order.Id.ToString()].User.Phone);
             Assert.Equal(100, Service.Purchases[order.Id.ToString()].User.Confirmed);
         }
@@ -250,6 +248,7 @@ namespace LormeDor.Payment.SailPlay.Tests
         [Fact]
         public void TheOnlineStateIsAnnouncedOncePerChange()
         {
+            Till.Notices.Clear();
             Offline(() =>
             {
                 ApiClient.CheckIfOnline();

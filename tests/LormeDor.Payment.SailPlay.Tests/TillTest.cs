@@ -86,14 +86,22 @@ namespace LormeDor.Payment.SailPlay.Tests
             }
         }
 
-        /// <summary>Waits for the plug-in's background sending.</summary>
-        protected static void WaitFor(Func<bool> condition)
+        /// <summary>
+        /// Waits for the plug-in's background sending, starting it again now and then: a start is
+        /// skipped while an earlier run is still busy.
+        /// </summary>
+        protected static void WaitFor(Func<bool> condition, Action start)
         {
             var clock = Stopwatch.StartNew();
-            while (!condition())
+            for (var i = 0; ; i++)
             {
-                Assert.True(clock.Elapsed < TimeSpan.FromSeconds(20), "timed out");
+                if (i % 10 == 0)
+                    start();
                 Thread.Sleep(50);
+                lock (Service)
+                    if (condition())
+                        return;
+                Assert.True(clock.Elapsed < TimeSpan.FromSeconds(20), "timed out");
             }
         }
 
