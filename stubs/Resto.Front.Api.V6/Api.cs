@@ -168,15 +168,12 @@ namespace Resto.Front.Api.V6.Data.Payments
 {
     public interface IPaymentType
     {
-        Guid Id { get; }
-        string Name { get; }
     }
 
     public interface IPaymentItem
     {
         Guid Id { get; }
         IPaymentType Type { get; }
-        decimal Sum { get; }
     }
 }
 
@@ -206,7 +203,6 @@ namespace Resto.Front.Api.V6.Data.Orders
 
     public interface IOrderGuestItem
     {
-        Guid Id { get; }
     }
 
     public interface IOrderProductItem

@@ -9,7 +9,6 @@ using Resto.Front.Api.V6;
 using Resto.Front.Api.V6.Data.Assortment;
 using Resto.Front.Api.V6.Data.Brd;
 using Resto.Front.Api.V6.Data.Orders;
-using Resto.Front.Api.V6.Data.Payments;
 using Resto.Front.Api.V6.Exceptions;
 using Resto.Front.StandIn;
 using SailPlayStandIn;
@@ -37,13 +36,13 @@ namespace LormeDor.Payment.SailPlay.Tests
         /// Adds the SailPlay payment item and lets the plug-in handle it. The dialogue's outcome (points
         /// to pay and a chosen gift) is set as its WPF popups would leave it, since they cannot open here.
         /// </summary>
-        private IPaymentItem PayWithGift(Order order, Member member, decimal bonus)
+        private PaymentItem PayWithGift(Order order, Member member, decimal bonus)
         {
             var flags = BindingFlags.Instance | BindingFlags.NonPublic;
             Processor.GetType().GetProperty("BonusToPay", flags).SetValue(Processor, bonus);
             Processor.GetType().GetProperty("UnprocessedGifts", flags)
                 .SetValue(Processor, Tuple.Create(member.Id.ToString(), new List<IProduct> { Mors }));
-            var item = Till.AddPaymentItem(0, null, Till.PaymentTypes[0], order, Till);
+            var item = (PaymentItem)Till.AddPaymentItem(0, null, Till.PaymentTypes[0], order, Till);
             Processor.OnPaymentAdded(order, item, null, Till, null, null, null);
             return item;
         }

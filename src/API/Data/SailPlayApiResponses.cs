@@ -15,7 +15,6 @@ namespace LormeDor.Payment.SailPlay.API.Data
         public string Status { get; set; }
         public ApiGift[] Gifts { get; set; }
     }
-    [JsonObject(NamingStrategyType = typeof(SnakeCaseNamingStrategy))]
     public class ApiGift
     {
         public string Sku { get; set; }
@@ -39,7 +38,6 @@ namespace LormeDor.Payment.SailPlay.API.Data
         public string Status { get; set; }
         public ApiCategory[] Categories { get; set; }
     }
-    [JsonObject(NamingStrategyType = typeof(SnakeCaseNamingStrategy))]
     public class ApiCategory
     {
         public string Sku { get; set; }
@@ -125,7 +123,6 @@ namespace LormeDor.Payment.SailPlay.API.Data
     {
         public string Status { get; set; }
     }
-    [JsonObject(NamingStrategyType = typeof(SnakeCaseNamingStrategy))]
     public class ApiMarketingActionsApplied
     {
         public string ClientMsg { get; set; }
