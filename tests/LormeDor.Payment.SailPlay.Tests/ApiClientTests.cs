@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using LormeDor.Payment.SailPlay.iiko.Data;
 using LormeDor.Payment.SailPlay.SailPlay.API;
 using Resto.Front.Api.V6.Exceptions;
@@ -75,6 +76,7 @@ namespace LormeDor.Payment.SailPlay.Tests
 
             Assert.Equal(member.Id, ApiClient.PurchaseGet(orderId)["UID"]);
             Assert.Empty(ApiClient.PurchaseGet(Guid.NewGuid()));
+            Assert.DoesNotContain(Till.LogLines, line => !line.Contains("Response") && Regex.IsMatch(line, "\"(pin_code|token)\":\"[^*]"));
 
             Assert.True(ApiClient.PurchaseConfirm(orderId.ToString()));
             Assert.Equal(90, member.Confirmed);

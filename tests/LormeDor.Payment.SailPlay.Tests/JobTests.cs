@@ -252,6 +252,8 @@ namespace LormeDor.Payment.SailPlay.Tests
             {
                 ApiClient.CheckIfOnline();
                 ApiClient.CheckIfOnline();
+                // The 11-hour token refresh, when it fires now.
+                typeof(ApiClient).GetMethod("TimerCallBack", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { null });
             });
             ApiClient.CheckIfOnline();
             ApiClient.CheckIfOnline();

@@ -85,7 +85,7 @@ namespace LormeDor.Payment.SailPlay.SailPlay.API
             smth.Add("store_department_id", StoreDepartmentId);
 
             PluginContext.Log.Info("Calculation:");
-            PluginContext.Log.Info(JsonConvert.SerializeObject(NvcToDictionary(smth, true)));
+            PluginContext.Log.Info(JsonConvert.SerializeObject(WithoutToken(NvcToDictionary(smth, true))));
             var response = PostRequest(smth, "marketing-actions/calc/");
             PluginContext.Log.Info("Response: " + response);
 

@@ -33,7 +33,7 @@ namespace LormeDor.Payment.SailPlay.SailPlay.API
                 param.Add("force_complete", "1");
 
             PluginContext.Log.Info("Adding Purchase:");
-            PluginContext.Log.Info(JsonConvert.SerializeObject(NvcToDictionary(param, true)));
+            PluginContext.Log.Info(JsonConvert.SerializeObject(WithoutToken(NvcToDictionary(param, true))));
 
             var response = PostRequest(param, "purchases/new/");
             PluginContext.Log.Info("Response: " + response);

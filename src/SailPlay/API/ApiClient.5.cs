@@ -33,7 +33,7 @@ namespace LormeDor.Payment.SailPlay.SailPlay.API
                 parms.Add("force_complete", "1");
 
             PluginContext.Log.Info("Adding Purchase:");
-            PluginContext.Log.Info(JsonConvert.SerializeObject(NvcToDictionary(parms, true)));
+            PluginContext.Log.Info(JsonConvert.SerializeObject(WithoutToken(NvcToDictionary(parms, true))));
             var response = PostRequest(parms, "purchases/new/");
             PluginContext.Log.Info("Response: " + response);
             dynamic deserializedObj = JsonConvert.DeserializeObject(response);
@@ -86,7 +86,7 @@ namespace LormeDor.Payment.SailPlay.SailPlay.API
             parms.Add("order_num", orderId);
 
             PluginContext.Log.Info("Confirming Purchase:");
-            PluginContext.Log.Info(JsonConvert.SerializeObject(NvcToDictionary(parms, true)));
+            PluginContext.Log.Info(JsonConvert.SerializeObject(WithoutToken(NvcToDictionary(parms, true))));
             var response = PostRequest(parms, "purchases/confirm/");
             ApiResponse deserializedObj = JsonConvert.DeserializeObject<ApiResponse>(response);
             PluginContext.Log.Info("Response: " + response);

@@ -30,7 +30,7 @@ namespace LormeDor.Payment.SailPlay.SailPlay.API
             Request.Add("order_num", orderId.ToString());
 
             PluginContext.Log.Info("Getting Purchase:");
-            PluginContext.Log.Info(JsonConvert.SerializeObject(NvcToDictionary(Request, true)));
+            PluginContext.Log.Info(JsonConvert.SerializeObject(WithoutToken(NvcToDictionary(Request, true))));
             var response = PostRequest(Request, "purchases/get/");
             PluginContext.Log.Info("Response: " + response);
 

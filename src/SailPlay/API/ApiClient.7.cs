@@ -304,14 +304,18 @@ namespace LormeDor.Payment.SailPlay.SailPlay.API
         }
 
         /// <summary>
-        /// Masks the token in the dictionary passed in and returns that same instance. Pass a copy
-        /// if the original is still needed.
+        /// Masks the token and the PIN code in the dictionary passed in and returns that same
+        /// instance. Pass a copy if the original is still needed.
         /// </summary>
         private static Dictionary<string, object> WithoutToken(Dictionary<string, object> values)
         {
             if (values.ContainsKey("token"))
             {
                 values["token"] = "***";
+            }
+            if (values.ContainsKey("pin_code"))
+            {
+                values["pin_code"] = "***";
             }
             return values;
         }

@@ -80,9 +80,16 @@ namespace LormeDor.Payment.SailPlay.SailPlay.API
         private static void TimerCallBack(object o)
         {
             PluginContext.Log.Info("Refreshing token");
-            // Each tick replaces the shared session token. A failure here is thrown on the timer
-            // thread, and nothing here catches it.
-            _token = Login();
+            // Each tick replaces the shared session token. A failed login is logged and keeps the
+            // old token, since an exception thrown on the timer thread would end the till.
+            try
+            {
+                _token = Login();
+            }
+            catch (Exception e)
+            {
+                PluginContext.Log.Error("Failed to refresh token", e);
+            }
         }
 
         private static string GetRequest(IDictionary<string, string> query, String apiMethod)
@@ -375,7 +382,7 @@ namespace LormeDor.Payment.SailPlay.SailPlay.API
             PluginContext.Log.Info(@"Getting User:");
             // The true flag passed to NvcToDictionary selects what is written to the log. That
             // helper's code is not part of this file.
-            PluginContext.Log.Info(JsonConvert.SerializeObject(NvcToDictionary(parameters, true)));
+            PluginContext.Log.Info(JsonConvert.SerializeObject(WithoutToken(NvcToDictionary(parameters, true))));
                 var response = PostRequest(parameters, "users/info/");
                 ApiUser resultUser;
             
@@ -391,7 +398,7 @@ namespace LormeDor.Payment.SailPlay.SailPlay.API
             parameters.Add("store_department_id", StoreDepartmentId);
             parameters.Add("user_id", userId);
             PluginContext.Log.Info(@"Getting User:");
-            PluginContext.Log.Info(JsonConvert.SerializeObject(NvcToDictionary(parameters, true)));
+            PluginContext.Log.Info(JsonConvert.SerializeObject(WithoutToken(NvcToDictionary(parameters, true))));
             var response = PostRequest(parameters, "users/info/");
             ApiUser resultUser;
             
@@ -407,7 +414,7 @@ namespace LormeDor.Payment.SailPlay.SailPlay.API
             parameters.Add("store_department_id", StoreDepartmentId);
             parameters.Add("phone", phone);
             PluginContext.Log.Info(@"Add user:");
-            PluginContext.Log.Info(JsonConvert.SerializeObject(NvcToDictionary(parameters, true)));
+            PluginContext.Log.Info(JsonConvert.SerializeObject(WithoutToken(NvcToDictionary(parameters, true))));
             var respStr = PostRequest(parameters, "users/add/");
             PluginContext.Log.Info(@"Response: " + respStr);
         }
@@ -422,7 +429,7 @@ namespace LormeDor.Payment.SailPlay.SailPlay.API
             // must not contain that marker.
             parameters.Add("text", _rm.GetString("ConfirmCode", Thread.CurrentThread.CurrentCulture) + "$[sms_code]");
             PluginContext.Log.Info(@"Send sms:");
-            PluginContext.Log.Info(JsonConvert.SerializeObject(NvcToDictionary(parameters, true)));
+            PluginContext.Log.Info(JsonConvert.SerializeObject(WithoutToken(NvcToDictionary(parameters, true))));
             var respStr = PostRequest(parameters, "users/sms-code/");
             ApiSmsReply reply = JsonConvert.DeserializeObject<ApiSmsReply>(respStr);
             PluginContext.Log.Info(@"Response: " + reply.Status);
