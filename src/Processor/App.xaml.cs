@@ -435,9 +435,8 @@ namespace LormeDor.Payment.SailPlay.Processor
                             {
                                 ReqProcessor.PJaddUser(phoneInput.PhoneNumber);
                                 int bonus = ReqProcessor.CalculateAvailableBonuses(nonGiftPositions, 0, phoneInput.PhoneNumber);
-                                // BonusToPay is not set on this path, so OnPaymentAdded uses
-                                // whatever value the instance still holds.
-                                ReqProcessor.PurchaseAdd(phoneInput.PhoneNumber, bonus.ToString(), orderId, true);
+                                purchase = ReqProcessor.PurchaseAdd(phoneInput.PhoneNumber, bonus.ToString(), orderId, true);
+                                BonusToPay = order.ResultSum - PluginContext.Operations.GetGiftsPriceSumByOrder(order) - purchase["Total"];
                                 UiDispatcher.Execute(() =>
                                 {
                                     var window = new UI.MessageBox(rm.GetString("OnRegister", System.Threading.Thread.CurrentThread.CurrentCulture) + phoneInput.PhoneNumber)
@@ -868,15 +867,15 @@ namespace LormeDor.Payment.SailPlay.Processor
         internal static void ProcessOfflineOrders()
         {
             // A pass that is already running makes later calls return at once. Processing is set
-            // only inside the task, so two calls close together can both start a pass.
+            // before the task starts, so a call right after this one does not start a second pass.
             if (Processing)
                 return;
+            Processing = true;
             Task.Run(() =>
             {
                 // The returned status is ignored. The requests below just fail, and are logged, if
                 // the service cannot be reached.
                 SpareReqProcessor.CheckIfOnline();
-                Processing = true;
                 var orderIds = new List<Guid>();
                 foreach (var pair in _offlineOrders)
                 {

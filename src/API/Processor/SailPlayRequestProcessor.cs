@@ -63,7 +63,14 @@ namespace LormeDor.Payment.SailPlay.API.Processor
         private void TimerCallBack(Object o)
         {
             PluginContext.Log.Info("Refreshing token");
-            _token = Login();
+            try
+            {
+                _token = Login();
+            }
+            catch (Exception e)
+            {
+                PluginContext.Log.Error("Failed to refresh token", e);
+            }
         }
 
         
@@ -75,13 +82,19 @@ namespace LormeDor.Payment.SailPlay.API.Processor
             PluginContext.Log.Info("Login:");
             PluginContext.Log.Info("Query:");
             PluginContext.Log.Info(JSS.Serialize(HideSecrets(NvcToDictionary(_client.QueryString, true))));
-            var resp = _client.DownloadString("login/");
-            PluginContext.Log.Info("Response: "+resp);
-            var RespDict = JSS.Deserialize<dynamic>(resp);
-            var GotToken = (string)RespDict["token"];
-            Enabled = Convert.ToBoolean(RespDict["points_enabled"]);
-            _client.QueryString.Clear();
-            return GotToken;
+            try
+            {
+                var resp = _client.DownloadString("login/");
+                PluginContext.Log.Info("Response: "+resp);
+                var RespDict = JSS.Deserialize<dynamic>(resp);
+                var GotToken = (string)RespDict["token"];
+                Enabled = Convert.ToBoolean(RespDict["points_enabled"]);
+                return GotToken;
+            }
+            finally
+            {
+                _client.QueryString.Clear();
+            }
         }
 
         private string PJlogin()
@@ -274,12 +287,12 @@ namespace LormeDor.Payment.SailPlay.API.Processor
             var resp = _client.UploadValues("users/sms-code/", query);
             var RespJson = Encoding.UTF8.GetString(resp);
             var smsReply = JSS.Deserialize<API_SMS_Reply>(RespJson);
-            PluginContext.Log.Info($@"Response: {RespJson}");
+            PluginContext.Log.Info($@"Response: {smsReply.status}");
             if (smsReply.status != "ok")
             {
                 throw new PaymentActionFailedException(rm.GetString("ErrorSms", Thread.CurrentThread.CurrentCulture));
             }
-            PluginContext.Log.Info($@"SMS: {smsReply.sms_code}");
+            PluginContext.Log.Info("SMS code sent");
             return Convert.ToInt32(smsReply.sms_code);
         }
 
@@ -303,7 +316,7 @@ namespace LormeDor.Payment.SailPlay.API.Processor
                 sb.Append($"\"sku\": \"{item.Value.Product.Id.ToString()}\", ");
                 sb.Append($"\"price\": \"{item.Value.ResultSum.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)}\", ");
                 
-                sb.Append($"\"quantity\": \"{item.Value.Amount}\"");
+                sb.Append($"\"quantity\": \"{item.Value.Amount.ToString(System.Globalization.CultureInfo.InvariantCulture)}\"");
                 if (bonusToPay > 0)
                 {
                     var itemDiscount = Convert.ToInt32(Math.Floor(item.Value.ResultSum * Settings.Default.MaxDiscount));
@@ -360,7 +373,7 @@ namespace LormeDor.Payment.SailPlay.API.Processor
                 sb.Append("{");
                 sb.Append($"\"sku\": \"{item.Value.Product.Id.ToString()}\", ");
                 sb.Append($"\"price\": \"{item.Value.ResultSum.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)}\", ");
-                sb.Append($"\"quantity\": \"{item.Value.Amount}\"");
+                sb.Append($"\"quantity\": \"{item.Value.Amount.ToString(System.Globalization.CultureInfo.InvariantCulture)}\"");
             
                 sb.Append($", \"discount_points\": {0}");
                 sb.Append("}");
