@@ -374,8 +374,8 @@ namespace LormeDor.Payment.SailPlay.iiko
                     order,
                     operations.GetCredentials());
 
-                // The bonus amount is stored per order so that code outside this class can read
-                // what was paid with points.
+                // The bonus amount is stored per order so that code outside this class, and a
+                // later payment of the same order, can read what was paid with points.
                 OrderBonusCache.AddOrUpdate(order.Id, BonusToPay);
             }
             catch (Exception e)
@@ -665,9 +665,10 @@ namespace LormeDor.Payment.SailPlay.iiko
         private void ProcessRegisteredOrder(IOrder order, List<IikoProduct> orderProducts, Dictionary<string, decimal> purchase)
         {
             var userInfo = ApiClient.GetUserById(purchase["UID"].ToString());
-            // BonusToPay here still holds the value from the earlier pass in this processor
-            // instance, so the comparison relies on that state having been kept.
-            if (order.ResultSum - BonusToPay - PluginContext.Operations.GetGiftsPriceSumByOrder(order) != (decimal)purchase["Total"])
+            // The points paid on this order are the ones OrderBonusCache kept when its payment
+            // item was added.
+            OrderBonusCache.TryGetById(order.Id, out var bonusPaid);
+            if (order.ResultSum - bonusPaid - PluginContext.Operations.GetGiftsPriceSumByOrder(order) != (decimal)purchase["Total"])
             {
                 if (purchase["Bonus"] != 0)
                 {
@@ -797,10 +798,10 @@ namespace LormeDor.Payment.SailPlay.iiko
         {
             foreach (var id in gifts)
             {
+                ApiClient.DeleteGift(id);
                 var orderGifts = GetOrderGifts(order).ToList();
                 orderGifts.Remove(id);
                 _giftsCache.AddOrUpdate(order.Id, orderGifts);
-                ApiClient.DeleteGift(id);
             }
         }
 
@@ -832,18 +833,19 @@ namespace LormeDor.Payment.SailPlay.iiko
 
         /// <summary>
         /// Sends cached offline orders in the background once they are closed or gone from the
-        /// front, then retries failed confirmations. Processing is checked before the task starts
-        /// but set only inside it, so two calls close together can both start a run.
+        /// front, then retries failed confirmations. Processing is set before the task starts, so
+        /// a call made while a run is busy does not start another.
         /// </summary>
         internal static void ProcessOfflineOrders()
         {
             if (!Processing)
+            {
+                Processing = true;
                 Task.Run(() =>
                 {
                     // The result is ignored here; each order is attempted anyway, and errors are
                     // logged per order.
                     ApiClient.CheckIfOnline();
-                    Processing = true;
                     var processedOrder = new List<Guid>();
 
                     foreach (var data in _offlineOrders)
@@ -861,8 +863,10 @@ namespace LormeDor.Payment.SailPlay.iiko
                                 // The purchase is registered under the cached phone number, not a
                                 // user id, since no user was looked up while offline.
                                 ApiClient.PurchaseAdd(phoneInput, total.ToString(), data.Key);
-                                ApiClient.PurchaseConfirm(data.Key.ToString());
-                                processedOrder.Add(data.Key);
+                                // A refused confirmation keeps the order cached, so the next run
+                                // finds the purchase (-3006) and confirms it again.
+                                if (ApiClient.PurchaseConfirm(data.Key.ToString()))
+                                    processedOrder.Add(data.Key);
                             }
                         }
                         catch (Exception e)
@@ -872,8 +876,8 @@ namespace LormeDor.Payment.SailPlay.iiko
                     }
 
                     // Ids are deleted after the loop rather than during it, so the cache is not
-                    // changed while it is being enumerated. Orders that failed stay cached for the
-                    // next run.
+                    // changed while it is being enumerated. Orders that failed or were not
+                    // confirmed stay cached for the next run.
                     foreach (var orderId in processedOrder)
                     {
                         _offlineOrders.Delete(orderId);
@@ -883,6 +887,7 @@ namespace LormeDor.Payment.SailPlay.iiko
 
                     Processing = false;
                 });
+            }
         }
 
         internal static bool CheckOnlineStatus()
@@ -936,7 +941,17 @@ namespace LormeDor.Payment.SailPlay.iiko
                     }
                     else
                     {
-                        SailPlayPaymentProcessor.DeletePurchaseAndGifts(SailPlayPaymentProcessor.GetOrderSafe(item.Key));
+                        var order = SailPlayPaymentProcessor.GetOrderSafe(item.Key);
+                        // An order gone from the front has its cached gifts and purchase deleted
+                        // by its id.
+                        if (order != null)
+                            SailPlayPaymentProcessor.DeletePurchaseAndGifts(order);
+                        else
+                        {
+                            _giftsCache.TryGetById(item.Key, out var gifts);
+                            gifts?.ForEach(ApiClient.DeleteGift);
+                            SailPlayPaymentProcessor.DeletePurchase(item.Key);
+                        }
                         PluginContext.Log.Info($"Order #{item.Key} deletion confirmed.");
                     }
 

@@ -192,7 +192,14 @@ namespace LormeDor.Payment.SailPlay.Tests
             });
             Assert.False(Service.Purchases[closed.Id.ToString()].Completed);
 
-            WaitFor(() => Service.Purchases[closed.Id.ToString()].Completed && !Service.Purchases.ContainsKey(deleted.Id.ToString()), Till.CloseShift);
+            // A deletion queued for an order that the till no longer has.
+            var gone = Guid.NewGuid();
+            ApiClient.PurchaseAdd(member.Id, ApiClient.CalculateAvailableBonuses(Till.GetProductsByOrder(closed), 0, member.Id.ToString()).ToString(), gone);
+            new OrderCache<List<bool>>("Failed.json").AddOrUpdate(gone, new List<bool> { false });
+            RestartPlugin();
+
+            WaitFor(() => Service.Purchases[closed.Id.ToString()].Completed && !Service.Purchases.ContainsKey(deleted.Id.ToString())
+                && !Service.Purchases.ContainsKey(gone.ToString()), Till.CloseShift);
         }
 
         [Fact]

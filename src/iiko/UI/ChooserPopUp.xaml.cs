@@ -10,10 +10,9 @@ namespace LormeDor.Payment.SailPlay.iiko.UI
     public partial class ChooserPopUp : Window
     {
         /// <summary>
-        /// Stays 0 if the window closes without a button press, which reads the same as picking the
-        /// first option.
+        /// Stays -1 if the window closes without a button press, which reads the same as a cancel.
         /// </summary>
-        private int result = 0;
+        private int result = -1;
         public List<ChooserOption> ButtonsList = new List<ChooserOption>();
         public ChooserPopUp(string message, List<string> options)
         {
