@@ -21,7 +21,7 @@ namespace LormeDor.Payment.SailPlay
             _resources.Add(processor);
             _resources.Add(PluginContext.Operations.RegisterPaymentSystem(processor));
             _resources.Add(new Buttons());
-            _resources.Add(new SaiLPlayObserver());
+            _resources.Add(new SailPlayObserver());
             ApiClient.StartTimer();
         }
 

@@ -19,7 +19,7 @@ namespace LormeDor.Payment.SailPlay.Observer
 	/// <summary>
 	/// Watches till orders, deliveries and shift close, and forwards them to the loyalty processor.
 	/// </summary>
-	internal sealed class SaiLPlayObserver : IDisposable
+	internal sealed class SailPlayObserver : IDisposable
 	{
         WebClient _PJClient = new WebClient();
         JavaScriptSerializer _serializer = new JavaScriptSerializer();
@@ -27,7 +27,7 @@ namespace LormeDor.Payment.SailPlay.Observer
         ResourceManager rm = new ResourceManager("LormeDor.Payment.SailPlay.Resources.Resources", System.Reflection.Assembly.GetExecutingAssembly());
         
 
-        public SaiLPlayObserver()
+        public SailPlayObserver()
 		{
             try
             {
@@ -193,9 +193,9 @@ namespace LormeDor.Payment.SailPlay.Observer
             {
                 // The credentials go in the query string, so the log line below repeats the path
                 // without them.
-                string adress = $"api/iiko/clientNumber?token=YOUR_API_TOKEN&secret=YOUR_API_SECRET&iikoId={deliveryId.ToString()}";
+                string address = $"api/iiko/clientNumber?token=YOUR_API_TOKEN&secret=YOUR_API_SECRET&iikoId={deliveryId.ToString()}";
                 PluginContext.Log.Info($"api/iiko/clientNumber?iikoId={deliveryId.ToString()}");
-                string response = _PJClient.DownloadString(adress);
+                string response = _PJClient.DownloadString(address);
                 // Only WebException is caught here; a bad reply or a null Number escapes to the
                 // caller's catch-all handler.
                 OrderNumberResponse number = _serializer.Deserialize<OrderNumberResponse>(response);
@@ -217,9 +217,9 @@ namespace LormeDor.Payment.SailPlay.Observer
             {
                 // Same lookup as ConfirmDelivery; a failure is logged and the delivery stays
                 // undeleted.
-                string adress = $"api/iiko/clientNumber?token=YOUR_API_TOKEN&secret=YOUR_API_SECRET&iikoId={deliveryId.ToString()}";
+                string address = $"api/iiko/clientNumber?token=YOUR_API_TOKEN&secret=YOUR_API_SECRET&iikoId={deliveryId.ToString()}";
                 PluginContext.Log.Info($"api/iiko/clientNumber?iikoId={deliveryId.ToString()}");
-                string response = _PJClient.DownloadString(adress);
+                string response = _PJClient.DownloadString(address);
                 OrderNumberResponse number = _serializer.Deserialize<OrderNumberResponse>(response);
                 PluginContext.Log.Info(number.Number);
                 PluginContext.Log.Info("Delivery deletion: ");

@@ -192,7 +192,7 @@ namespace LormeDor.Payment.SailPlay.iiko
                             if (Properties.Settings.Default.SMS_Option && userInfo.Id != 0)
                             {
                                 int code = ApiClient.VerifyUserPhone(userInfo.Phone);
-                                bool redo = false;
+                                bool done = false;
                                 // The loop ends either when the code matches or when the popup is
                                 // cancelled. Cancelling clears sms_success, so the purchase is
                                 // still registered, but with no points spent.
@@ -204,23 +204,21 @@ namespace LormeDor.Payment.SailPlay.iiko
                                     if (inputInt == null)
                                     {
                                         sms_success = false;
-                                        // redo set to true means "leave the loop", not "ask
-                                        // again".
-                                        redo = true;
+                                        done = true;
                                     }
-                                    else if (inputInt == code) redo = true;
+                                    else if (inputInt == code) done = true;
                                     else
                                     {
                                         ShowMessagePopup(_rm.GetString("ErrorCode", Thread.CurrentThread.CurrentCulture));
                                     }
-                                } while (!redo);
+                                } while (!done);
                             }
                             if (sms_success)
                             {
-                                // SpendBounses sets BonusToPay, which is then passed to the
+                                // SpendBonuses sets BonusToPay, which is then passed to the
                                 // service as whole points. Convert.ToInt32 rounds a fractional
                                 // value to the nearest even integer.
-                                SpendBounses(userInfo, order, bonusCount);
+                                SpendBonuses(userInfo, order, bonusCount);
                                 purchase = CalculateAndAddPurchase(userInfo, order, orderProducts, Convert.ToInt32(BonusToPay));
                             }
                             else purchase = CalculateAndAddPurchase(userInfo, order, orderProducts);
@@ -319,11 +317,11 @@ namespace LormeDor.Payment.SailPlay.iiko
                 decimal priceSum;
                 if (UnprocessedGifts != null)
                 {
-                    var guestUnik = new List<Guid>();
+                    var giftItemIds = new List<Guid>();
                     var correntSender = order;
                     // Gifts are attached to the first guest of the order, which must have at least
                     // one guest.
-                    var orderItem = order.Guests.First();
+                    var guest = order.Guests.First();
                     var session = operations.CreateEditSession();
 
                     foreach (var gift in UnprocessedGifts.Item2)
@@ -334,8 +332,8 @@ namespace LormeDor.Payment.SailPlay.iiko
                         var newItemId = Guid.NewGuid();
                         if (ApiClient.GetGift(UnprocessedGifts.Item1, gift.Id.ToString(), newItemId))
                         {
-                            session.AddOrderProductItem(newItemId, 1, gift, correntSender, orderItem);
-                            guestUnik.Add(newItemId);
+                            session.AddOrderProductItem(newItemId, 1, gift, correntSender, guest);
+                            giftItemIds.Add(newItemId);
                         }
                         else
                         {
@@ -348,7 +346,7 @@ namespace LormeDor.Payment.SailPlay.iiko
                     // Pending gifts are cleared before submitting, so they cannot be added twice
                     // even if the submit fails.
                     UnprocessedGifts = null;
-                    _giftsCache.AddOrUpdate(order.Id, guestUnik);
+                    _giftsCache.AddOrUpdate(order.Id, giftItemIds);
 
                     operations.SubmitChanges(operations.GetCredentials(), session);
                     // The order is read again because the object passed in does not reflect the
@@ -465,7 +463,7 @@ namespace LormeDor.Payment.SailPlay.iiko
         /// and UnprocessedGifts instead of returning it, so callers must read those fields right
         /// after calling it.
         /// </summary>
-        private void SpendBounses(ApiUser userInfo, IOrder order, decimal bonusCount)
+        private void SpendBonuses(ApiUser userInfo, IOrder order, decimal bonusCount)
         {
             int userChoice;
             var gifts = new List<IProduct>();
@@ -646,15 +644,15 @@ namespace LormeDor.Payment.SailPlay.iiko
 
         /// <summary>
         /// Asks the service what the guest pays after spending bonusToPay points, then registers
-        /// the purchase with that total. The result dictionary supplies "Total", "Delta", "Bonus"
+        /// the purchase under that cart. The result dictionary supplies "Total", "Delta", "Bonus"
         /// and "UID" to callers.
         /// </summary>
         private Dictionary<string, decimal> CalculateAndAddPurchase(ApiUser userInfo, IOrder order,
             List<IikoProduct> orderProducts, int bonusToPay = 0, bool force = false)
         {
-            var total = ApiClient.CalculateAvailableBonuses(orderProducts, bonusToPay, userInfo.Id.ToString());
+            var cartId = ApiClient.CalculateAvailableBonuses(orderProducts, bonusToPay, userInfo.Id.ToString());
 
-            return ApiClient.PurchaseAdd(userInfo.Id, total.ToString(), order.Id, force);
+            return ApiClient.PurchaseAdd(userInfo.Id, cartId.ToString(), order.Id, force);
         }
 
         /// <summary>
@@ -758,9 +756,9 @@ namespace LormeDor.Payment.SailPlay.iiko
             var purchase = ApiClient.PurchaseGet(order.Id);
             if (purchase.Count == 0)
             {
-                var total = ApiClient.CalculateAvailableBonuses(PluginContext.Operations.GetProductsByOrder(order), 0, String.Empty);
+                var cartId = ApiClient.CalculateAvailableBonuses(PluginContext.Operations.GetProductsByOrder(order), 0, String.Empty);
 
-                purchase = ApiClient.PurchaseAdd(String.Empty, total.ToString(), order.Id, true);
+                purchase = ApiClient.PurchaseAdd(String.Empty, cartId.ToString(), order.Id, true);
             }
         }
 
@@ -857,12 +855,12 @@ namespace LormeDor.Payment.SailPlay.iiko
                             // still change.
                             if (order == null || order.Status == OrderStatus.Closed)
                             {
-                                var total = ApiClient.CalculateBonuses(data.Value);
+                                var cartId = ApiClient.CalculateBonuses(data.Value);
                                 data.Value.TryGetValue("user_phone", out var phoneInput);
                                 
                                 // The purchase is registered under the cached phone number, not a
                                 // user id, since no user was looked up while offline.
-                                ApiClient.PurchaseAdd(phoneInput, total.ToString(), data.Key);
+                                ApiClient.PurchaseAdd(phoneInput, cartId.ToString(), data.Key);
                                 // A refused confirmation keeps the order cached, so the next run
                                 // finds the purchase (-3006) and confirms it again.
                                 if (ApiClient.PurchaseConfirm(data.Key.ToString()))
@@ -900,8 +898,8 @@ namespace LormeDor.Payment.SailPlay.iiko
         /// </summary>
         public static List<Guid> GetOrderGifts(IOrder order)
         {
-            _giftsCache.TryGetById(order.Id, out var guid);
-            return guid ?? new List<Guid>();
+            _giftsCache.TryGetById(order.Id, out var gifts);
+            return gifts ?? new List<Guid>();
         }
 
         internal static void AddFailedOrder(IOrder order, List<bool> status)
@@ -1052,7 +1050,7 @@ namespace LormeDor.Payment.SailPlay.iiko
                                 if (Properties.Settings.Default.SMS_Option && userInfo.Id != 0)
                                 {
                                     int code = ApiClient.VerifyUserPhone(userInfo.Phone);
-                                    bool redo = false;
+                                    bool done = false;
                                     do
                                     {
                                         var inputInt = ShowNumericPopup(
@@ -1061,18 +1059,18 @@ namespace LormeDor.Payment.SailPlay.iiko
                                         if (inputInt == null)
                                         {
                                             sms_success = false;
-                                            redo = true;
+                                            done = true;
                                         }
-                                        else if (inputInt == code) redo = true;
+                                        else if (inputInt == code) done = true;
                                         else
                                         {
                                             ShowMessagePopup(_rm.GetString("ErrorCode", Thread.CurrentThread.CurrentCulture));
                                         }
-                                    } while (!redo);
+                                    } while (!done);
                                 }
                                 if (sms_success)
                                 {
-                                    SpendBounses(userInfo, order, bonusCount);
+                                    SpendBonuses(userInfo, order, bonusCount);
                                     purchase = CalculateAndAddPurchase(userInfo, order, orderProducts, Convert.ToInt32(BonusToPay));
                                 }
                                 else purchase = CalculateAndAddPurchase(userInfo, order, orderProducts);
@@ -1149,9 +1147,9 @@ namespace LormeDor.Payment.SailPlay.iiko
                     decimal priceSum;
                     if (UnprocessedGifts != null)
                     {
-                        var guestUnik = new List<Guid>();
+                        var giftItemIds = new List<Guid>();
                         var correntSender = order;
-                        var orderItem = order.Guests.First();
+                        var guest = order.Guests.First();
                         var session = operationService.CreateEditSession();
 
                         foreach (var gift in UnprocessedGifts.Item2)
@@ -1159,8 +1157,8 @@ namespace LormeDor.Payment.SailPlay.iiko
                             var newItemId = Guid.NewGuid();
                             if (ApiClient.GetGift(UnprocessedGifts.Item1, gift.Id.ToString(), newItemId))
                             {
-                                session.AddOrderProductItem(newItemId, 1, gift, correntSender, orderItem);
-                                guestUnik.Add(newItemId);
+                                session.AddOrderProductItem(newItemId, 1, gift, correntSender, guest);
+                                giftItemIds.Add(newItemId);
                             }
                             else
                             {
@@ -1169,7 +1167,7 @@ namespace LormeDor.Payment.SailPlay.iiko
                         }
 
                         UnprocessedGifts = null;
-                        _giftsCache.AddOrUpdate(order.Id, guestUnik);
+                        _giftsCache.AddOrUpdate(order.Id, giftItemIds);
 
                         operationService.SubmitChanges(operationService.GetCredentials(), session);
                         order = operationService.TryGetOrderById(order.Id);

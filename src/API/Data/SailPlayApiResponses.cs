@@ -72,7 +72,7 @@ namespace LormeDor.Payment.SailPlay.API.Data
     public class ProductToImport
     {
         public Guid Sku { get; set; }
-        public decimal Quantitiy { get; set; }
+        public decimal Quantity { get; set; }
         public decimal FullSum { get; set; }
     }
     [JsonObject(NamingStrategyType = typeof(SnakeCaseNamingStrategy))]

@@ -24,15 +24,15 @@ namespace LormeDor.Payment.SailPlay.SailPlay.API
             {
                 var product = new ProductToImport();
                 product.Sku = item.ProductId;
-                product.Quantitiy = item.Amount;
+                product.Quantity = item.Amount;
                 product.FullSum = item.ResultSum;
                 products.Add(product);
             }
 
-            var HttpValueCollection = new NameValueCollection();
-            HttpValueCollection.Add("token", _token);
-            HttpValueCollection.Add("store_department_id", StoreDepartmentId);
-            HttpValueCollection.Add("user_id", id);
+            var parameters = new NameValueCollection();
+            parameters.Add("token", _token);
+            parameters.Add("store_department_id", StoreDepartmentId);
+            parameters.Add("user_id", id);
 
             StringBuilder sb = new StringBuilder();
             sb.Append("{");
@@ -52,7 +52,7 @@ namespace LormeDor.Payment.SailPlay.SailPlay.API
                 // Price and quantity are sent as quoted strings with two decimals in the invariant
                 // culture, so the decimal point is a dot whatever the terminal's locale.
                 sb.Append("\"price\": \"" + item.value.FullSum.ToString("0.00", CultureInfo.InvariantCulture) + "\", ");
-                sb.Append("\"quantity\": \"" + item.value.Quantitiy.ToString("0.00", CultureInfo.InvariantCulture) + "\"");
+                sb.Append("\"quantity\": \"" + item.value.Quantity.ToString("0.00", CultureInfo.InvariantCulture) + "\"");
                 // Once the points run out, bonusToPay is 0, so the remaining lines carry no
                 // discount_points key at all.
                 if (bonusToPay > 0)
@@ -90,14 +90,14 @@ namespace LormeDor.Payment.SailPlay.SailPlay.API
 
             sb.Append("}");
 
-            HttpValueCollection.Add("cart", sb.ToString());
+            parameters.Add("cart", sb.ToString());
             PluginContext.Log.Info("Calculation:");
-            var logValues = new NameValueCollection(HttpValueCollection);
+            var logValues = new NameValueCollection(parameters);
             // The token is removed only from the copy that gets logged. The request itself still
             // carries it.
             logValues.Remove("token");
             PluginContext.Log.Info(JsonConvert.SerializeObject(NvcToDictionary(logValues, true)));
-            string json = PostRequest(HttpValueCollection, "marketing-actions/calc/");
+            string json = PostRequest(parameters, "marketing-actions/calc/");
             PluginContext.Log.Info("Response: " + json);
 
             var responseValue = JsonConvert.DeserializeObject<dynamic>(json);
@@ -114,10 +114,10 @@ namespace LormeDor.Payment.SailPlay.SailPlay.API
 
         public static int CalculateMaxBonuses(List<IikoProduct> positions, string id)
         {
-            var HttpValueCollection = new NameValueCollection();
-            HttpValueCollection.Add("token", _token);
-            HttpValueCollection.Add("store_department_id", StoreDepartmentId);
-            HttpValueCollection.Add("user_id", id);
+            var parameters = new NameValueCollection();
+            parameters.Add("token", _token);
+            parameters.Add("store_department_id", StoreDepartmentId);
+            parameters.Add("user_id", id);
 
             StringBuilder sb = new StringBuilder();
             sb.Append("{");
@@ -128,7 +128,7 @@ namespace LormeDor.Payment.SailPlay.SailPlay.API
             {
                 var product = new ProductToImport();
                 product.Sku = item.ProductId;
-                product.Quantitiy = item.Amount;
+                product.Quantity = item.Amount;
                 product.FullSum = item.ResultSum;
                 products.Add(product);
             }
@@ -139,7 +139,7 @@ namespace LormeDor.Payment.SailPlay.SailPlay.API
                 sb.Append("{");
                 sb.Append("\"sku\": \"" + item.value.Sku.ToString() + "\", ");
                 sb.Append("\"price\": \"" + item.value.FullSum.ToString("0.00", CultureInfo.InvariantCulture) + "\", ");
-                sb.Append("\"quantity\": \"" + item.value.Quantitiy.ToString("0.00", CultureInfo.InvariantCulture) + "\"");
+                sb.Append("\"quantity\": \"" + item.value.Quantity.ToString("0.00", CultureInfo.InvariantCulture) + "\"");
                 // Zero points are sent on every line so the service reports the maximum it would
                 // allow, with nothing already applied.
                 sb.Append(string.Format(", \"discount_points\": {0}", 0));
@@ -153,10 +153,10 @@ namespace LormeDor.Payment.SailPlay.SailPlay.API
 
             sb.Append("}");
 
-            HttpValueCollection.Add("cart", sb.ToString());
+            parameters.Add("cart", sb.ToString());
             PluginContext.Log.Info("Calculation:");
-            PluginContext.Log.Info(JsonConvert.SerializeObject(HttpValueCollection));
-            string json = PostRequest(HttpValueCollection, "marketing-actions/calc/");
+            PluginContext.Log.Info(JsonConvert.SerializeObject(parameters));
+            string json = PostRequest(parameters, "marketing-actions/calc/");
             PluginContext.Log.Info("Response: " + json);
 
             var responseValue = JsonConvert.DeserializeObject<dynamic>(json);

@@ -39,7 +39,7 @@ namespace LormeDor.Payment.SailPlay.SailPlay.API
 
                 itemToImport.Sku = product.ProductId;
 
-                itemToImport.Quantitiy = product.Amount;
+                itemToImport.Quantity = product.Amount;
 
                 itemToImport.FullSum = product.ResultSum;
                 productsToImport.Add(itemToImport);
@@ -53,7 +53,7 @@ namespace LormeDor.Payment.SailPlay.SailPlay.API
                 // Invariant culture keeps "." as the decimal separator whatever the terminal
                 // locale is, so 12.5 becomes "12.50".
                 res.Append("\"price\": \"" + row.value.FullSum.ToString("0.00", CultureInfo.InvariantCulture) + "\", ");
-                res.Append("\"quantity\": \"" + row.value.Quantitiy.ToString("0.00", CultureInfo.InvariantCulture) +
+                res.Append("\"quantity\": \"" + row.value.Quantity.ToString("0.00", CultureInfo.InvariantCulture) +
                             "\"");
                 // The interpolated {0} always writes a plain numeric 0, without quotes.
                 res.Append($", \"discount_points\": {0}");
@@ -72,7 +72,7 @@ namespace LormeDor.Payment.SailPlay.SailPlay.API
 
         public static int CalculateBonuses(Dictionary<string, string> cart)
         {
-            var smth = cart
+            var parameters = cart
                 .Aggregate(new NameValueCollection(),
                     (seed, current) =>
                     {
@@ -81,12 +81,12 @@ namespace LormeDor.Payment.SailPlay.SailPlay.API
                     });
             // These are added after the cart fields. A key already present would have the values
             // combined under one name.
-            smth.Add("token", _token);
-            smth.Add("store_department_id", StoreDepartmentId);
+            parameters.Add("token", _token);
+            parameters.Add("store_department_id", StoreDepartmentId);
 
             PluginContext.Log.Info("Calculation:");
-            PluginContext.Log.Info(JsonConvert.SerializeObject(WithoutToken(NvcToDictionary(smth, true))));
-            var response = PostRequest(smth, "marketing-actions/calc/");
+            PluginContext.Log.Info(JsonConvert.SerializeObject(WithoutToken(NvcToDictionary(parameters, true))));
+            var response = PostRequest(parameters, "marketing-actions/calc/");
             PluginContext.Log.Info("Response: " + response);
 
             dynamic resultObj = JsonConvert.DeserializeObject(response);

@@ -162,7 +162,7 @@ namespace LormeDor.Payment.SailPlay.SailPlay.API
                 data.Add("parent_sku", parent.Value.ToString());
             }
 
-            PluginContext.Log.Info("Deleting Category");
+            PluginContext.Log.Info("Updating Category");
             PluginContext.Log.Info(JsonConvert.SerializeObject(WithoutToken(NvcToDictionary(data, true))));
 
             var result = PostRequest(data, "basket/categories/edit/");

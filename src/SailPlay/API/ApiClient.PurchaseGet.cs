@@ -59,7 +59,7 @@ namespace LormeDor.Payment.SailPlay.SailPlay.API
                 bonuses += (decimal)position["discount_points"];
             }
 
-            var pair = new Dictionary<string, decimal>()
+            var purchase = new Dictionary<string, decimal>()
             {
                 { "Total", total },
                 { "Delta", delta },
@@ -69,7 +69,7 @@ namespace LormeDor.Payment.SailPlay.SailPlay.API
 
             PluginContext.Log.Info(string.Format("UID {0}", uid));
 
-            return pair;
+            return purchase;
         }
     }
 }

@@ -152,10 +152,10 @@ namespace LormeDor.Payment.SailPlay.SailPlay.API
         {
             try
             {
-                WebClient x = new WebClient();
+                WebClient probe = new WebClient();
                 // Any exception from this probe, or from Login below, sends the flow to the
                 // offline branch.
-                x.OpenRead(Settings.Default.OnlineCheck_Address).Close();
+                probe.OpenRead(Settings.Default.OnlineCheck_Address).Close();
                 // A login is made only when there is no token yet. Later tokens come from the
                 // timer.
                 if (_token == null)
