@@ -28,13 +28,6 @@ using LormeDor.Payment.SailPlay.Properties;
 namespace LormeDor.Payment.SailPlay.iiko
 {
 
-    using LormeDor.Payment.SailPlay.iiko.UI;
-
-    using Resto.Front.Api.V6.Editors;
-    using Resto.Front.Api.V6.Editors.Stubs;
-
-    using LormeDor.Payment.SailPlay.iiko.Data;
-
     using UiDispatcher = Resto.Framework.Common.UiDispatcher;
 
     /// <summary>
@@ -232,7 +225,7 @@ namespace LormeDor.Payment.SailPlay.iiko
                         // must cover: the order sum less gifts less what the service says the
                         // guest still pays. For example, 1000 - 150 - 800 = 50.
                         BonusToPay = order.ResultSum - PluginContext.Operations.GetGiftsPriceSumByOrder(order)
-                                     - (decimal)purchase["Total"];
+                                     - purchase["Total"];
 
                         PluginContext.Log.Info("Purchase Added");
                         // Delta is the number of points the service will award for this purchase.
@@ -318,7 +311,6 @@ namespace LormeDor.Payment.SailPlay.iiko
                 if (UnprocessedGifts != null)
                 {
                     var giftItemIds = new List<Guid>();
-                    var correntSender = order;
                     // Gifts are attached to the first guest of the order, which must have at least
                     // one guest.
                     var guest = order.Guests.First();
@@ -332,7 +324,7 @@ namespace LormeDor.Payment.SailPlay.iiko
                         var newItemId = Guid.NewGuid();
                         if (ApiClient.GetGift(UnprocessedGifts.Item1, gift.Id.ToString(), newItemId))
                         {
-                            session.AddOrderProductItem(newItemId, 1, gift, correntSender, guest);
+                            session.AddOrderProductItem(newItemId, 1, gift, order, guest);
                             giftItemIds.Add(newItemId);
                         }
                         else
@@ -428,12 +420,7 @@ namespace LormeDor.Payment.SailPlay.iiko
         /// </summary>
         private ApiUser FindUser(out string phoneInput)
         {
-            ApiUser userInfo;
-
-            phoneInput = null;
-            userInfo = FindUserByPhone(out phoneInput);
-
-            return userInfo;
+            return FindUserByPhone(out phoneInput);
         }
 
         /// <summary>
@@ -637,9 +624,7 @@ namespace LormeDor.Payment.SailPlay.iiko
                 ShowMessagePopup(_rm.GetString("ErrorRegistered", Thread.CurrentThread.CurrentCulture));
             }
 
-            var userInfo = ApiClient.GetUserByPhone(phoneInput);
-
-            return userInfo;
+            return ApiClient.GetUserByPhone(phoneInput);
         }
 
         /// <summary>
@@ -666,7 +651,7 @@ namespace LormeDor.Payment.SailPlay.iiko
             // The points paid on this order are the ones OrderBonusCache kept when its payment
             // item was added.
             OrderBonusCache.TryGetById(order.Id, out var bonusPaid);
-            if (order.ResultSum - bonusPaid - PluginContext.Operations.GetGiftsPriceSumByOrder(order) != (decimal)purchase["Total"])
+            if (order.ResultSum - bonusPaid - PluginContext.Operations.GetGiftsPriceSumByOrder(order) != purchase["Total"])
             {
                 if (purchase["Bonus"] != 0)
                 {
@@ -713,7 +698,7 @@ namespace LormeDor.Payment.SailPlay.iiko
 
             // Same derivation as in the first-time flow: order sum less gifts less the total the
             // service reports.
-            BonusToPay = order.ResultSum - PluginContext.Operations.GetGiftsPriceSumByOrder(order) - (decimal)purchase["Total"];
+            BonusToPay = order.ResultSum - PluginContext.Operations.GetGiftsPriceSumByOrder(order) - purchase["Total"];
 
             PluginContext.Log.Info("Purchase Added");
             ShowMessagePopup(purchase["Delta"] + _rm.GetString("BonusToAdd", Thread.CurrentThread.CurrentCulture));
@@ -722,8 +707,7 @@ namespace LormeDor.Payment.SailPlay.iiko
         [CanBeNull]
         public static IOrder GetOrderSafe(Guid? orderId)
         {
-            var order = orderId.HasValue ? PluginContext.Operations.TryGetOrderById(orderId.Value) : null;
-            return order;
+            return orderId.HasValue ? PluginContext.Operations.TryGetOrderById(orderId.Value) : null;
         }
 
         private void CafeSessionClosing([NotNull] IReceiptPrinter printer, [NotNull] IViewManager viewManager)
@@ -1081,7 +1065,7 @@ namespace LormeDor.Payment.SailPlay.iiko
                             }
 
                             BonusToPay = order.ResultSum - operationService.GetGiftsPriceSumByOrder(order)
-                                         - (decimal)purchase["Total"];
+                                         - purchase["Total"];
 
                             PluginContext.Log.Info("Purchase Added");
                             ShowMessagePopup(purchase["Delta"] + _rm.GetString("BonusToAdd", Thread.CurrentThread.CurrentCulture));
@@ -1148,7 +1132,6 @@ namespace LormeDor.Payment.SailPlay.iiko
                     if (UnprocessedGifts != null)
                     {
                         var giftItemIds = new List<Guid>();
-                        var correntSender = order;
                         var guest = order.Guests.First();
                         var session = operationService.CreateEditSession();
 
@@ -1157,7 +1140,7 @@ namespace LormeDor.Payment.SailPlay.iiko
                             var newItemId = Guid.NewGuid();
                             if (ApiClient.GetGift(UnprocessedGifts.Item1, gift.Id.ToString(), newItemId))
                             {
-                                session.AddOrderProductItem(newItemId, 1, gift, correntSender, guest);
+                                session.AddOrderProductItem(newItemId, 1, gift, order, guest);
                                 giftItemIds.Add(newItemId);
                             }
                             else

@@ -107,9 +107,7 @@ namespace LormeDor.Payment.SailPlay.SailPlay.API
                 throw new Resto.Front.Api.V6.Exceptions.PaymentActionFailedException(_rm.GetString("ErrorDefault", Thread.CurrentThread.CurrentCulture));
             }
 
-            int bonuses = Convert.ToInt32(responseValue["cart"]["id"]);
-
-            return bonuses;
+            return Convert.ToInt32(responseValue["cart"]["id"]);
         }
 
         public static int CalculateMaxBonuses(List<IikoProduct> positions, string id)
@@ -166,9 +164,7 @@ namespace LormeDor.Payment.SailPlay.SailPlay.API
             }
 
             // Fractional points are rounded down to whole points.
-            int bonusToPay = Convert.ToInt32(Math.Floor(Convert.ToDecimal(responseValue["cart"]["total_discount_points_max"])));
-
-            return bonusToPay;
+            return Convert.ToInt32(Math.Floor(Convert.ToDecimal(responseValue["cart"]["total_discount_points_max"])));
         }
     }
 }

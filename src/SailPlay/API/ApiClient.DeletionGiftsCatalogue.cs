@@ -267,8 +267,7 @@ namespace LormeDor.Payment.SailPlay.SailPlay.API
 
                 
                 var pageResult = JsonConvert.DeserializeObject<ApiProductList>(result);
-                var ps = pageResult.Products;
-                products.AddRange(ps);
+                products.AddRange(pageResult.Products);
             }
             return products.ToArray();
         }

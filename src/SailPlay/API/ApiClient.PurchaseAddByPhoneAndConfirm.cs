@@ -61,18 +61,15 @@ namespace LormeDor.Payment.SailPlay.SailPlay.API
             decimal delta = deserializedObj["purchase"]["points_delta"];
             var totaldiscounts = 0m;
             // With no positions the bonus stays 0.
-            foreach (var d in deserializedObj["cart"]["cart"]["positions"])
+            foreach (var position in deserializedObj["cart"]["cart"]["positions"])
             {
-                var position = d;
                 totaldiscounts += (decimal)position["discount_points"];
             }
-            var returnvals = new Dictionary<string, decimal>{
+            return new Dictionary<string, decimal>{
                         {"Total",total},
                         {"Delta",delta},
                         {"Bonus",totaldiscounts}
                     };
-
-            return returnvals;
         }
 
         /// <summary>

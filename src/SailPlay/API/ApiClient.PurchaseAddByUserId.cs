@@ -66,14 +66,12 @@ namespace LormeDor.Payment.SailPlay.SailPlay.API
                 bonus += (decimal)position["discount_points"];
             }
 
-            Dictionary<string, decimal> sailPlayPoints = new Dictionary<string, decimal>()
+            return new Dictionary<string, decimal>()
             {
                 { "Total", total },
                 { "Delta", delta },
                 { "Bonus", bonus }
             };
-
-            return sailPlayPoints;
         }
     }
 }

@@ -241,7 +241,7 @@ namespace LormeDor.Payment.SailPlay.SailPlay.API
             parameters.Add("token", PJlogin());
             parameters.Add("firstName", " ");
             parameters.Add("phone", phoneNumber);
-            byte[] respBytes = _pJclient.UploadValues("api/user/create", parameters);
+            _pJclient.UploadValues("api/user/create", parameters);
         }
 
         public static bool TryGetUserSafe(string userPhone)
