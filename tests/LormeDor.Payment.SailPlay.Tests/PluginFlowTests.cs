@@ -17,9 +17,10 @@ using Xunit;
 namespace LormeDor.Payment.SailPlay.Tests
 {
     /// <summary>
-    /// The jobs run through the till and the plug-in it loads, against the stand-in service.
+    /// The plug-in's payment, sync, order and delivery flows, run through the till that loads it,
+    /// against the stand-in service.
     /// </summary>
-    public class JobTests : TillTest
+    public class PluginFlowTests : TillTest
     {
         private IExternalPaymentProcessor Processor => Till.PaymentSystems["SailPlay"];
 
