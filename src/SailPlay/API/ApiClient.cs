@@ -380,8 +380,7 @@ namespace LormeDor.Payment.SailPlay.SailPlay.API
             parameters.Add("store_department_id", StoreDepartmentId);
             parameters.Add("user_phone", userPhone);
             PluginContext.Log.Info(@"Getting User:");
-            // The true flag passed to NvcToDictionary selects what is written to the log. That
-            // helper's code is not part of this file.
+            // The true flag passed to NvcToDictionary selects what is written to the log.
             PluginContext.Log.Info(JsonConvert.SerializeObject(WithoutToken(NvcToDictionary(parameters, true))));
                 var response = PostRequest(parameters, "users/info/");
                 ApiUser resultUser;
